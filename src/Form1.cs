@@ -56,7 +56,7 @@ namespace WorkDiaryMatePatcher
         private static bool IsInsideFolder(string baseFolder, string path)
         {
             string root = Path.GetFullPath(baseFolder);
-            if (!root.EndsWith(Path.DirectorySeparatorChar))
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 root += Path.DirectorySeparatorChar;
             }

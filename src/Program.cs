@@ -1,7 +1,18 @@
+using System;
 using System.Windows.Forms;
 
 namespace WorkDiaryMatePatcher
 {
+    internal static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            ApplicationConfiguration.Initialize();
+            Application.Run(new Form1());
+        }
+    }
+
     internal static class ApplicationConfiguration
     {
         /// <summary>
@@ -15,7 +26,9 @@ namespace WorkDiaryMatePatcher
              */
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP3_0_OR_GREATER
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         }
     }
 }
