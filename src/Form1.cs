@@ -238,7 +238,7 @@ namespace WorkDiaryMatePatcher
             // Run in a background thread
             await Task.Run(async () =>
             {
-                    string[] overrideServers = new string[] { "https://updates.example", "https://dr.updates.example" };
+                    string[] overrideServers = Properties.Settings.Default.UpdateServers.Split(',');
                 for (int i = 0; i < overrideServers.Length; i++)
                 {
                     bool final = i == ( overrideServers.Length - 1);

@@ -12,5 +12,14 @@ namespace WorkDiaryMatePatcher.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://updates.example,https://dr.updates.example")]
+        public string UpdateServers {
+            get {
+                return ((string)(this["UpdateServers"]));
+            }
+        }
     }
 }
