@@ -112,7 +112,7 @@ namespace WorkDiaryMatePatcher
                 string startWorkDiaryMateWithinWDMPatchResolver = "";
                 try
                 {
-                    _ = strArgs[4];
+                    startWorkDiaryMateWithinWDMPatchResolver = strArgs[4];
                 }
                 catch
                 { }
