@@ -212,6 +212,8 @@ namespace WorkDiaryMatePatcher
                             currentAction.Visible = true;
                             currentAction.Text = "No updates found";
                             waitGif.Visible = false;
+                            button1.Text = "Exit";
+                            button1.Visible = true;
                         }));
                     }
                 }
