@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.IO.Compression;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace WorkDiaryMatePatcher
 {
@@ -98,11 +99,11 @@ namespace WorkDiaryMatePatcher
                     return serverFound;
                 }
 
-                Double currentVersion = Double.Parse(strArgs[2]);
+                Double currentVersion = Double.Parse(strArgs[2], CultureInfo.InvariantCulture);
                 double targetVersion = -100.0f;
                 try
                 {
-                    targetVersion = Double.Parse(strArgs[3]);
+                    targetVersion = Double.Parse(strArgs[3], CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -131,12 +132,12 @@ namespace WorkDiaryMatePatcher
                     string httpAddress = URLPath + "NDWDVersion.html" + "?rnd=" + DateTime.UtcNow.Ticks.ToString();
                     HttpClient httpClient = new HttpClient();
                     string json_data = await httpClient.GetStringAsync(httpAddress);
-                    string[] lines = json_data.Replace("\r", "").Split('\n');
+                    string[] lines = json_data.Replace("\r", "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     for (int i = 0; i < lines.Length; i++)
                     {
                         string line = lines[i];
                         string[] data = line.Split(',');
-                        newVersion = Double.Parse(data[0]);
+                        newVersion = Double.Parse(data[0], CultureInfo.InvariantCulture);
                         if (currentVersion < newVersion || targetVersion == newVersion)
                         {
                             SetCurrentActionText("Downloading updates");
