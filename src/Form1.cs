@@ -181,6 +181,7 @@ namespace WorkDiaryMatePatcher
 
                 catch (Exception ex)
                 {
+                    serverFound = false;
                     if (final)
                     {
                         waitGif.Visible = false;
