@@ -184,7 +184,7 @@ namespace WorkDiaryMatePatcher
                     serverFound = false;
                     if (final)
                     {
-                        waitGif.Visible = false;
+                        waitGif.Invoke(new Action(() => waitGif.Visible = false));
                         MessageBox.Show("Could not check for latest version.\n" + "Error: " + ex.Message + "\nStack Trace: " + ex.StackTrace, "Work Diary Mate Updater");
                         error = true;
                     }
