@@ -130,7 +130,6 @@ namespace WorkDiaryMatePatcher
                     
                     URLPath = server + "/NDWDVersions/";
                     string httpAddress = URLPath + "NDWDVersion.html" + "?rnd=" + DateTime.UtcNow.Ticks.ToString();
-                    HttpClient httpClient = new HttpClient();
                     string json_data = await httpClient.GetStringAsync(httpAddress);
                     string[] lines = json_data.Replace("\r", "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     for (int i = 0; i < lines.Length; i++)
