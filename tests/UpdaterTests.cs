@@ -78,6 +78,7 @@ public sealed class UpdaterTests : IDisposable
         info.ArgumentList.Add("WorkDiaryMatePatcher.exe");
         foreach (string arg in args) info.ArgumentList.Add(arg);
         info.Environment["MONO_IOMAP"] = "all";
+        info.Environment["LC_ALL"] = "de_DE.UTF-8"; // a comma as decimal separator
         Process process = Process.Start(info)!;
         started.Add(process);
         return process;
@@ -98,14 +99,17 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public void UpdatesToTheNewestFromTheSecondServer()
+    public void UpdatesToTheNewestFromTheNextServer()
     {
-        Versions("1.0,1.0/a.txt.gz", "1.1,1.1/a.txt.gz", "1.2,1.2/a.txt.gz,1.2/b.txt.gz");
+        Versions("1.0,1.0/a.txt.gz", "1.1,1.1/a.txt.gz", "1.2,1.2/a.txt.gz,1.2/b.txt.gz", "");
+        // The second server fails on 1.2 after installing 1.1: the third one installs all again.
+        files["/partial" + List] = Encoding.UTF8.GetBytes("1.1,1.1/a.txt.gz\n1.2,1.2/a.txt.gz");
         Gz("1.0/a.txt.gz", "a 1.0");
         Gz("1.1/a.txt.gz", "a 1.1");
+        files["/partial/NDWDVersions/1.1/a.txt.gz"] = files["/NDWDVersions/1.1/a.txt.gz"];
         Gz("1.2/a.txt.gz", "a 1.2");
         Gz("1.2/b.txt.gz", "b 1.2");
-        Process updater = Start("app", deadServer + "," + server, Code, "1.0");
+        Process updater = Start("app", deadServer + "," + server + "/partial," + server, Code, "1.0");
 
         Assert.True(updater.WaitForExit(60000));
         string app = Path.Combine(dir, "app");
@@ -113,7 +117,7 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal("b 1.2", File.ReadAllText(Path.Combine(app, "b.txt")));
         Assert.Empty(Directory.GetFiles(app, "*.gz"));
         Assert.DoesNotContain("/NDWDVersions/1.0/a.txt.gz", Requests());
-        Assert.Equal("Work Diary Mate has been upgraded to version 1.2", Restarted("app"));
+        Assert.Equal("Work Diary Mate has been upgraded to version 1,2", Restarted("app"));
     }
 
     [Fact]
