@@ -19,7 +19,7 @@ namespace WorkDiaryMatePatcher
             headerLabel = new System.Windows.Forms.Label();
             currentAction = new System.Windows.Forms.Label();
             waitGif = new System.Windows.Forms.PictureBox();
-            button1 = new System.Windows.Forms.Button();
+            exitButton = new System.Windows.Forms.Button();
             pleaseWaitLabel = new System.Windows.Forms.Label();
             currentActionLabel = new System.Windows.Forms.Label();
             ((System.ComponentModel.ISupportInitialize)waitGif).BeginInit();
@@ -54,16 +54,16 @@ namespace WorkDiaryMatePatcher
             waitGif.TabStop = false;
             waitGif.WaitOnLoad = true;
             // 
-            // button1
+            // exitButton
             // 
-            button1.Location = new System.Drawing.Point(181, 136);
-            button1.Name = "button1";
-            button1.Size = new System.Drawing.Size(94, 29);
-            button1.TabIndex = 3;
-            button1.Text = "button1";
-            button1.UseVisualStyleBackColor = true;
-            button1.Visible = false;
-            button1.Click += button1_Click;
+            exitButton.Location = new System.Drawing.Point(181, 136);
+            exitButton.Name = "exitButton";
+            exitButton.Size = new System.Drawing.Size(94, 29);
+            exitButton.TabIndex = 3;
+            exitButton.Text = "button1";
+            exitButton.UseVisualStyleBackColor = true;
+            exitButton.Visible = false;
+            exitButton.Click += exitButton_Click;
             // 
             // pleaseWaitLabel
             // 
@@ -91,7 +91,7 @@ namespace WorkDiaryMatePatcher
             ControlBox = false;
             Controls.Add(currentActionLabel);
             Controls.Add(pleaseWaitLabel);
-            Controls.Add(button1);
+            Controls.Add(exitButton);
             Controls.Add(waitGif);
             Controls.Add(currentAction);
             Controls.Add(headerLabel);
@@ -108,7 +108,7 @@ namespace WorkDiaryMatePatcher
         private System.Windows.Forms.Label headerLabel;
         private System.Windows.Forms.Label currentAction;
         private System.Windows.Forms.PictureBox waitGif;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button exitButton;
         private System.Windows.Forms.Label pleaseWaitLabel;
         private System.Windows.Forms.Label currentActionLabel;
     }

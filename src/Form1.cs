@@ -198,8 +198,8 @@ namespace WorkDiaryMatePatcher
                             currentAction.Text = "Work Diary Mate updated to version " + newVersion.ToString() + ".\n\nWork Diary Mate will reload in a moment.";
                             waitGif.Visible = false;
                             pleaseWaitLabel.Visible = false;
-                            button1.Text = "Exit";
-                            button1.Visible = false;
+                            exitButton.Text = "Exit";
+                            exitButton.Visible = false;
                         }));
 
                     }
@@ -210,8 +210,8 @@ namespace WorkDiaryMatePatcher
                             currentAction.Visible = true;
                             currentAction.Text = "No updates found";
                             waitGif.Visible = false;
-                            button1.Text = "Exit";
-                            button1.Visible = true;
+                            exitButton.Text = "Exit";
+                            exitButton.Visible = true;
                         }));
                     }
                 }
@@ -251,7 +251,7 @@ namespace WorkDiaryMatePatcher
             });
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void exitButton_Click(object sender, EventArgs e)
         {
             Application.Exit();
         }
