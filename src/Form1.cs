@@ -127,8 +127,8 @@ namespace WorkDiaryMatePatcher
                     
                     URLPath = server + "/NDWDVersions/";
                     string httpAddress = URLPath + "NDWDVersion.html" + "?rnd=" + DateTime.UtcNow.Ticks.ToString();
-                    string json_data = await httpClient.GetStringAsync(httpAddress);
-                    string[] lines = json_data.Replace("\r", "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    string versionList = await httpClient.GetStringAsync(httpAddress);
+                    string[] lines = versionList.Replace("\r", "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     for (int i = 0; i < lines.Length; i++)
                     {
                         string line = lines[i];
@@ -238,11 +238,11 @@ namespace WorkDiaryMatePatcher
             // Run in a background thread
             await Task.Run(async () =>
             {
-                    string[] overrideServers = Properties.Settings.Default.UpdateServers.Split(',');
-                for (int i = 0; i < overrideServers.Length; i++)
+                string[] updateServers = Properties.Settings.Default.UpdateServers.Split(',');
+                for (int i = 0; i < updateServers.Length; i++)
                 {
-                    bool final = i == ( overrideServers.Length - 1);
-                    if (await update(overrideServers[i], final))
+                    bool final = i == (updateServers.Length - 1);
+                    if (await update(updateServers[i], final))
                     {
                         break;
 
