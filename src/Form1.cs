@@ -39,10 +39,6 @@ namespace WorkDiaryMatePatcher
                     decompressionStream.CopyTo(decompressedFileStream);
                 }
             }
-            catch
-            {
-                throw;
-            }
             finally
             {
                 originalFileStream?.Dispose();
@@ -79,7 +75,7 @@ namespace WorkDiaryMatePatcher
             string URLPath = "";
             try
             {
-                string[] strArgs = System.Environment.GetCommandLineArgs();
+                string[] strArgs = Environment.GetCommandLineArgs();
                 if (strArgs.Length != 3 && strArgs.Length != 6 && strArgs.Length != 5)
                 {
                     waitGif.Visible = false;
@@ -96,8 +92,8 @@ namespace WorkDiaryMatePatcher
                     return serverFound;
                 }
 
-                Double currentVersion = Double.Parse(strArgs[2], CultureInfo.InvariantCulture);
-                double targetVersion = -100.0f;
+                double currentVersion = Double.Parse(strArgs[2], CultureInfo.InvariantCulture);
+                double targetVersion = -100.0;
                 try
                 {
                     targetVersion = Double.Parse(strArgs[3], CultureInfo.InvariantCulture);
